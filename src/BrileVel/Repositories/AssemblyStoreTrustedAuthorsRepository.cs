@@ -72,10 +72,9 @@ namespace BrileVel.Repositories
 					X509Certificate2 certificate = GaltaNorCertificatesCache.GetFromCacheX509(trustedAuthor.Certificate);
 					if (certificate == null)
 					{
-						certificate = new X509Certificate2();
 						// Text is imported as UTF-8 bytes; the cache key is the same text, so each
 						// distinct entry is parsed once per cache lifetime.
-						certificate.Import(Encoding.UTF8.GetBytes(trustedAuthor.Certificate));
+						certificate = new X509Certificate2(Encoding.UTF8.GetBytes(trustedAuthor.Certificate));
 						trustedAuthors.Add(certificate);
 						GaltaNorCertificatesCache.AddToCacheX509(trustedAuthor.Certificate, certificate);
 					}

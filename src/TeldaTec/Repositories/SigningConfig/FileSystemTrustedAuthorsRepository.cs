@@ -102,10 +102,9 @@ namespace TeldaTec.Repositories.SigningConfig
 					X509Certificate2 certificate = GaltaNorCertificatesCache.GetFromCacheX509(trustedAuthor.Certificate);
 					if (certificate == null)
 					{
-						certificate = new X509Certificate2();
 						// Entries are imported from their UTF-8 text, so PEM-style text is
 						// expected here, unlike the Base64 bytes of the custom author.
-						certificate.Import(Encoding.UTF8.GetBytes(trustedAuthor.Certificate));
+						certificate = new X509Certificate2(Encoding.UTF8.GetBytes(trustedAuthor.Certificate));
 						trustedAuthors.Add(certificate);
 						GaltaNorCertificatesCache.AddToCacheX509(trustedAuthor.Certificate, certificate);
 					}
