@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BrileVel.Repositories;
 using GaltaNorEndPointCore.Infrastructure.Storage;
@@ -109,13 +108,12 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void EmptyCustomAuthorIsSkippedOnlyByTheFileSystemRepository()
+		public void EmptyCustomAuthorAddsNoAuthor()
 		{
 			Assert.Empty(FileSystemRepository("").GetTrustedAuthors());
 
-			X509Certificate2 custom = new AssemblyStoreTrustedAuthorsRepository(new XmlSerializerService(),
-				new CustomTrustedAuthor { Certificate = "" }).GetTrustedAuthors().Last();
-			Assert.Throws<CryptographicException>(() => custom.Subject);
+			var repository = new AssemblyStoreTrustedAuthorsRepository(new XmlSerializerService(), new CustomTrustedAuthor { Certificate = "" });
+			Assert.Equal(new[] { "CN=trusted-author.placeholder" }, repository.GetTrustedAuthors().Select(c => c.Subject));
 		}
 
 		[Fact]

@@ -23,9 +23,8 @@ namespace BrileVel.Repositories
 		{
 			_xmlSerializer = xmlSerializer;
 
-			// Unlike the file-system repository, an empty string is not skipped; it reaches the
-			// Base64 branch.
-			if (customTrustedAuthor != null && customTrustedAuthor.Certificate != null)
+			// As in the file-system repository, an empty or null Certificate adds no author.
+			if (customTrustedAuthor != null && !string.IsNullOrEmpty(customTrustedAuthor.Certificate))
 			{
 				X509Certificate2 x509 = GaltaNorCertificatesCache.GetFromCacheX509(customTrustedAuthor.Certificate);
 				if (x509 != null)
@@ -40,6 +39,7 @@ namespace BrileVel.Repositories
 					X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 					store.Open(OpenFlags.OpenExistingOnly);
 					X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+					store.Close();
 					// Construction fails when the thumbprint is absent from the current user's
 					// personal store.
 					if (certs.Count == 0)

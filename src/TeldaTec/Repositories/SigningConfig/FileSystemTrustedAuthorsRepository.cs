@@ -62,6 +62,7 @@ namespace TeldaTec.Repositories.SigningConfig
 					X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 					store.Open(OpenFlags.OpenExistingOnly);
 					X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+					store.Close();
 					// A thumbprint that matches nothing in the current user's personal store fails
 					// construction rather than silently trusting fewer authors.
 					if (certs.Count == 0)
