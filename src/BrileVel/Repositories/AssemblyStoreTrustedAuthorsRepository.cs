@@ -45,8 +45,7 @@ namespace BrileVel.Repositories
 					if (certs.Count == 0)
 						throw new ApplicationException("Cannot find required certificate " + thumbprint);
 
-					X509Certificate2 cert = certs[0];
-					_customTrustedAuthor = cert;
+					_customTrustedAuthor = certs[0];
 					GaltaNorCertificatesCache.AddToCacheX509(thumbprint, _customTrustedAuthor);
 				}
 				else

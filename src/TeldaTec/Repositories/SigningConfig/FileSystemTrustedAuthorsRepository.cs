@@ -68,8 +68,7 @@ namespace TeldaTec.Repositories.SigningConfig
 					if (certs.Count == 0)
 						throw new ApplicationException("Cannot find required certificate " + thumbprint);
 
-					X509Certificate2 cert = certs[0];
-					_customTrustedAuthor = cert;
+					_customTrustedAuthor = certs[0];
 					// Cached under the thumbprint, so the next construction with the same value
 					// skips the store lookup.
 					GaltaNorCertificatesCache.AddToCacheX509(thumbprint, _customTrustedAuthor);
